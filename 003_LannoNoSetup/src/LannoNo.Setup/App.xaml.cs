@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace LannoNo.Setup;
+
+public partial class App : Application
+{
+}
