@@ -12,10 +12,14 @@ namespace Wpf.Ui.Controls;
 /// <summary>Window in the theme's colours; with ExtendsContentIntoTitleBar its content takes the title bar's place.</summary>
 public class FluentWindow : Window
 {
-    public FluentWindow()
+    public FluentWindow() => ApplyTheme(this);
+
+    /// <summary>Background and text from the ThemesDictionary, where the application merged one.</summary>
+    internal static void ApplyTheme(Window w)
     {
-        SetResourceReference(BackgroundProperty, "ApplicationBackgroundBrush");
-        SetResourceReference(ForegroundProperty, "TextFillColorPrimaryBrush");
+        if (w.TryFindResource("ApplicationBackgroundBrush") == null) return;
+        w.SetResourceReference(BackgroundProperty, "ApplicationBackgroundBrush");
+        w.SetResourceReference(ForegroundProperty, "TextFillColorPrimaryBrush");
     }
 
     public bool ExtendsContentIntoTitleBar
@@ -95,8 +99,7 @@ public class MessageBox : Window
         SizeToContent = SizeToContent.WidthAndHeight;
         MaxWidth = 480;
         ResizeMode = ResizeMode.NoResize;
-        SetResourceReference(BackgroundProperty, "ApplicationBackgroundBrush");
-        SetResourceReference(ForegroundProperty, "TextFillColorPrimaryBrush");
+        FluentWindow.ApplyTheme(this);
         var owner = Application.Current?.MainWindow;
         if (owner != null && owner != this && owner.IsVisible) { Owner = owner; WindowStartupLocation = WindowStartupLocation.CenterOwner; }
         else WindowStartupLocation = WindowStartupLocation.CenterScreen;

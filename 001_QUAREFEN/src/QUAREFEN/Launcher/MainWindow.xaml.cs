@@ -462,6 +462,7 @@ public partial class MainWindow : FluentWindow
             InstanceManager.Save(_instances);
             LoadSettingsToUi();
         }
+        UpdateInstanceButton();
     }
 
     private void RefreshInstanceList()
@@ -477,6 +478,7 @@ public partial class MainWindow : FluentWindow
         InstanceList.SelectedItem = rows.FirstOrDefault(r => r.Inst.Id == CurrentId) ?? rows.FirstOrDefault();
         _suppressInstSel = false;
         NewInstanceBtn.IsEnabled = InstanceManager.CanCreate(_instances);
+        UpdateInstanceButton();
     }
 
     private void InstanceList_SelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -577,7 +579,13 @@ public partial class MainWindow : FluentWindow
         RenameOverlay.Visibility = Visibility.Collapsed;
     }
 
-    private void UpdateInstanceButton() { }
+    /// <summary>Com o recurso ligado, o botão ao lado de JOGAR mostra a instância selecionada.</summary>
+    private void UpdateInstanceButton()
+    {
+        var cur = _instances.Instances.FirstOrDefault(x => x.Id == CurrentId);
+        InstancesBtn.Content = cur == null ? "Instâncias" : InstanceManager.DisplayLabel(cur).Replace("\n", " · ");
+        InstancesBtn.Visibility = _instances.FeatureEnabled ? Visibility.Visible : Visibility.Collapsed;
+    }
 
     private static void ShowError(string message)
     {

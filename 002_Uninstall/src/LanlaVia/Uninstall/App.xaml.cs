@@ -41,7 +41,7 @@ public partial class App : Application
         {
             if (!cleanupMode)
             {
-                Uninstaller.RelaunchFromTemp(dir, false, true);
+                Uninstaller.RelaunchFromTemp(dir, purge, true);
                 Shutdown(0);
                 return;
             }
