@@ -5,6 +5,8 @@
 #   writes stubs/cert/stub.crt and stubs/cert/stub.key (not tracked by git)
 set -euo pipefail
 cd "$(dirname "$0")"
+command -v openssl >/dev/null && command -v update-ca-certificates >/dev/null ||
+  { apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq openssl ca-certificates >/dev/null; }
 names=(updates.example news.example downloads.example)
 mkdir -p cert
 if [ ! -s cert/stub.crt ] || [ ! -s cert/stub.key ]; then
