@@ -44,7 +44,8 @@ public static class InstanceManager
         if (!CanCreate(store)) return null;
         int n = 1;
         while (store.Instances.Any(x => x.Id == n.ToString())) n++;
-        var inst = new GameInstance { Id = n.ToString(), Name = DefaultName(n.ToString()) };
+        string id = n.ToString();
+        var inst = new GameInstance { Id = id, Name = DefaultName(id) };
         store.Instances.Add(inst);
         return inst;
     }
@@ -54,7 +55,8 @@ public static class InstanceManager
     {
         if (id == "1") return;
         store.Instances.RemoveAll(x => x.Id == id);
-        try { if (Directory.Exists(EnvValue(id))) Directory.Delete(EnvValue(id), true); }
+        string dir = EnvValue(id);
+        try { if (Directory.Exists(dir)) Directory.Delete(dir, true); }
         catch { }
         if (store.SelectedId == id) store.SelectedId = "1";
     }
@@ -78,10 +80,10 @@ public static class InstanceManager
 
     public static void SetBetaFlag(string id, bool beta)
     {
-        string flag = Path.Combine(EnvValue(id), "beta.flag");
+        string dir = EnvValue(id), flag = Path.Combine(dir, "beta.flag");
         if (beta)
         {
-            Directory.CreateDirectory(EnvValue(id));
+            Directory.CreateDirectory(dir);
             File.WriteAllText(flag, "");
         }
         else if (File.Exists(flag)) File.Delete(flag);
