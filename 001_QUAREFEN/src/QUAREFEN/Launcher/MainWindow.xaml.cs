@@ -478,7 +478,6 @@ public partial class MainWindow : FluentWindow
         InstanceList.SelectedItem = rows.FirstOrDefault(r => r.Inst.Id == CurrentId) ?? rows.FirstOrDefault();
         _suppressInstSel = false;
         NewInstanceBtn.IsEnabled = InstanceManager.CanCreate(_instances);
-        UpdateInstanceButton();
     }
 
     private void InstanceList_SelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -529,6 +528,7 @@ public partial class MainWindow : FluentWindow
         InstanceManager.Remove(_instances, _pendingRemoveId);
         InstanceManager.Save(_instances);
         _pendingRemoveId = "";
+        UpdateInstanceButton();
         RefreshInstanceList();
     }
     private void ConfirmRemoveNo_Click(object sender, RoutedEventArgs e)
