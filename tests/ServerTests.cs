@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Security.Cryptography;
@@ -66,6 +67,23 @@ public class ServerTests
         Assert.Equal(new Dictionary<string, string> { ["a"] = "v15", ["b"] = "base", ["c"] = "v9" }, assets);
         Assert.Equal("0.0.15", Text(game, "gameresources/content.ver"));
         Assert.Equal(UpdatePhase.Done, reports.Items[^1].Phase);
+    }
+
+    [Fact]
+    public async Task Destination_that_cannot_be_deleted_is_overwritten_in_place()
+    {
+        using var game = new TempDir();
+        game.Write("data/changed.txt", "old"u8.ToArray());
+        Manifest($"<File {Publish("data/changed.txt", "new")}/>");
+        // an append-only folder: its files can be rewritten but not deleted or replaced
+        string data = Path.Combine(game.Path, "data");
+        Process.Start("chattr", ["+a", data]).WaitForExit();
+        try
+        {
+            Assert.True((await new Updater(ManifestUrl, game.Path).RunAsync(new Reports<UpdateProgress>())).Success);
+        }
+        finally { Process.Start("chattr", ["-a", data]).WaitForExit(); }
+        Assert.Equal("new", Text(game, "data/changed.txt"));
     }
 
     [Fact]

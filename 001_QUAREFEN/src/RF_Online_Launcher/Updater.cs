@@ -269,7 +269,7 @@ public sealed class Updater
                 File.Move(tmp, dest);
                 return;
             }
-            catch when (i < 2) { Thread.Sleep(150); }
+            catch { if (i < 2) Thread.Sleep(150); }
         }
         // último recurso: sobrescrever
         File.Copy(tmp, dest, true);

@@ -131,7 +131,6 @@ public partial class MainWindow : FluentWindow
     {
         if (_bulletin == null || _bulletin.Count == 0) return;
         var item = _bulletin[_newsIndex];
-        _newsIndex = (_newsIndex + 1) % _bulletin.Count;
         NewsText.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
         NewsText.Text = item.Text;
         NewsText.FontWeight = item.Bold ? System.Windows.FontWeights.Bold : System.Windows.FontWeights.Normal;
@@ -141,6 +140,7 @@ public partial class MainWindow : FluentWindow
         NewsText.UpdateLayout();
         double tw = NewsText.ActualWidth, cw = NewsClip.ActualWidth;
         if (cw <= 0) { Dispatcher.BeginInvoke(new Action(PlayNextNews), System.Windows.Threading.DispatcherPriority.ApplicationIdle); return; }
+        _newsIndex = (_newsIndex + 1) % _bulletin.Count;
         double from = cw, to = -tw;
         double speed = 110;
         var anim = new DoubleAnimation(from, to, new Duration(TimeSpan.FromSeconds((from - to) / speed)));

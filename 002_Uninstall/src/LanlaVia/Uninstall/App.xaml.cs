@@ -41,8 +41,7 @@ public partial class App : Application
         {
             if (!cleanupMode)
             {
-                Uninstaller.RelaunchFromTemp(dir, purge, true);
-                Shutdown(0);
+                Shutdown(Uninstaller.RelaunchFromTemp(dir, purge, true) ? 0 : 1);
                 return;
             }
             bool ok = Uninstaller.Run(dir, purge, null);
