@@ -122,7 +122,7 @@ public partial class MainWindow : FluentWindow
         {
             try
             {
-                string exe = Path.Combine(_installDir, "Launcher.exe");
+                string exe = Path.Combine(_installDir, Installer.LauncherExeName);
                 if (File.Exists(exe))
                     Process.Start(new ProcessStartInfo { FileName = exe, WorkingDirectory = _installDir, UseShellExecute = false });
             }
