@@ -139,7 +139,7 @@ public partial class MainWindow : FluentWindow
         NewsClip.Cursor = string.IsNullOrEmpty(_currentLink) ? null : Cursors.Hand;
         NewsText.UpdateLayout();
         double tw = NewsText.ActualWidth, cw = NewsClip.ActualWidth;
-        if (cw <= 0) { Dispatcher.BeginInvoke(new Action(PlayNextNews), System.Windows.Threading.DispatcherPriority.ApplicationIdle); return; }
+        if (cw <= 0) { Dispatcher.BeginInvoke(new Action(PlayNextNews), DispatcherPriority.ApplicationIdle); return; }
         _newsIndex = (_newsIndex + 1) % _bulletin.Count;
         double from = cw, to = -tw;
         double speed = 110;
@@ -151,7 +151,7 @@ public partial class MainWindow : FluentWindow
             t.Tick += (_, _) => { t.Stop(); PlayNextNews(); };
             t.Start();
         };
-        NewsTransform.ApplyAnimationClock(System.Windows.Media.TranslateTransform.XProperty, _newsClock);
+        NewsTransform.ApplyAnimationClock(TranslateTransform.XProperty, _newsClock);
         if (_newsHover) _newsClock.Controller?.Pause();
     }
     private void News_MouseEnter(object sender, MouseEventArgs e)
@@ -433,7 +433,7 @@ public partial class MainWindow : FluentWindow
                 Application.Current.Shutdown();
             }
         }
-        catch (System.ComponentModel.Win32Exception ex) when (ex.NativeErrorCode == 1223)
+        catch (Win32Exception ex) when (ex.NativeErrorCode == 1223)
         {
             // cancelado no UAC
         }

@@ -17,7 +17,7 @@ internal sealed class WzpStore
     private const uint IDX_NONCE = 0xFFFFFFFF;
     private static byte[] Nonce(uint ordinal) => BitConverter.GetBytes(ordinal).Concat(new byte[8]).ToArray();
 
-    private static List<Rec> ReadIndex(System.IO.FileStream fs)
+    private static List<Rec> ReadIndex(FileStream fs)
     {
         var h = new byte[32];
         fs.Position = 0;
@@ -72,7 +72,7 @@ internal sealed class WzpStore
         return ms.ToArray();
     }
 
-    private static void ReadFull(System.IO.FileStream fs, byte[] buf, int count)
+    private static void ReadFull(FileStream fs, byte[] buf, int count)
     {
         int done = 0;
         while (done < count)
@@ -86,9 +86,9 @@ internal sealed class WzpStore
     /// <summary>Merge the update wzp into the base wzp in place.</summary>
     public static (int replaced, int added) MergeUpdateInto(string basePath, string updatePath)
     {
-        var uRecs = new List<Rec>();
+        List<Rec> uRecs;
         var uComp = new List<byte[]>();
-        using (var uf = new System.IO.FileStream(updatePath, FileMode.Open, FileAccess.Read, FileShare.Read))
+        using (var uf = new FileStream(updatePath, FileMode.Open, FileAccess.Read, FileShare.Read))
         {
             uRecs = ReadIndex(uf);
             for (int i = 0; i < uRecs.Count; i++)
@@ -102,7 +102,7 @@ internal sealed class WzpStore
         }
 
         int replaced = 0, added = 0;
-        using (var bf = new System.IO.FileStream(basePath, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+        using (var bf = new FileStream(basePath, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
         {
             var bRecs = ReadIndex(bf);
             var idx = new Dictionary<string, int>(bRecs.Count, StringComparer.Ordinal);
@@ -157,7 +157,7 @@ internal sealed class WzpStore
     /// <summary>Quick index scan of a base/update wzp: count + first/last key.</summary>
     public static (int count, string first, string last) Info(string path)
     {
-        using var fs = new System.IO.FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
+        using var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
         var recs = ReadIndex(fs);
         return (recs.Count, recs.Count > 0 ? recs[0].Key : "", recs.Count > 0 ? recs[^1].Key : "");
     }
